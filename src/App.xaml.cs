@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace LorbeMex {
+    public partial class App : Application {
+    }
+}
