@@ -37,22 +37,12 @@ namespace Lorvoro.Security
             Sha256 = sha256;
         }
 
-        // Lê o stream inteiro e confere tamanho e hash com o manifesto.
+        // Lê o arquivo inteiro e confere tamanho e hash com o manifesto.
         public void VerifyStream(Stream stream)
         {
-            long length = 0;
-            byte[] buf = new byte[81920];
-            using (IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
-            {
-                int n;
-                while ((n = stream.Read(buf, 0, buf.Length)) > 0)
-                {
-                    hash.AppendData(buf, 0, n);
-                    length += n;
-                }
-                if (length != Size || !Convert.ToHexString(hash.GetHashAndReset()).Equals(Sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("O instalador baixado não confere com a release assinada.");
-            }
+            byte[] hash = SHA256.HashData(stream);
+            if (stream.Length != Size || !Convert.ToHexString(hash).Equals(Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("O instalador baixado não confere com a release assinada.");
         }
     }
 

@@ -68,9 +68,12 @@ namespace LorbeMex.Tests
 
         public void Dispose() { Directory.Delete(_work, true); }
 
-        private Task<SignedRelease> Download(Action<long, long> progress)
+        private async Task<SignedRelease> Download(Action<long, long> progress)
         {
-            return Setup.DownloadSignedSetup(_srv.Url, _file, progress, CancellationToken.None);
+            SignedRelease release = await Setup.DownloadSignedSetup(_srv.Url, _file, progress, CancellationToken.None);
+            // Windows runs the .exe as it is; Linux needs the run bit for the script.
+            File.SetUnixFileMode(_file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return release;
         }
 
         [Fact]
@@ -81,8 +84,6 @@ namespace LorbeMex.Tests
             Assert.Equal(ReleaseServerFixture.Script.Length, total);
             Assert.Equal(total, done);
 
-            // Windows runs the .exe as it is; Linux needs the run bit for the script.
-            File.SetUnixFileMode(_file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             Assert.Equal(0, await Setup.RunSetup(_file, _dir, release, _ => { }));
             Assert.True(File.Exists(Setup.ExePath(_dir)));
         }
@@ -91,7 +92,6 @@ namespace LorbeMex.Tests
         public async Task AChangedSetupIsNotRunAndAnExpiredReleaseIsRefused()
         {
             SignedRelease release = await Download((d, t) => { });
-            File.SetUnixFileMode(_file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             File.AppendAllText(_file, "exit 0\n");
             await Assert.ThrowsAsync<InvalidDataException>(() => Setup.RunSetup(_file, _dir, release, _ => { }));
             Assert.False(Directory.Exists(_dir));

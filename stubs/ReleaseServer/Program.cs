@@ -50,13 +50,18 @@ namespace ReleaseServer
         {
             string setup = Path.Combine(folder, SetupFile);
             byte[] hash;
-            using (FileStream fs = File.OpenRead(setup)) hash = SHA256.HashData(fs);
+            long size;
+            using (FileStream fs = File.OpenRead(setup))
+            {
+                hash = SHA256.HashData(fs);
+                size = fs.Length;
+            }
             DateTimeOffset now = DateTimeOffset.UtcNow;
             byte[] json = JsonSerializer.SerializeToUtf8Bytes(new
             {
                 notBefore = now.AddMinutes(-10),
                 notAfter = now.AddDays(7),
-                setup = new { file = SetupFile, size = new FileInfo(setup).Length, sha256 = Convert.ToHexString(hash).ToLowerInvariant() }
+                setup = new { file = SetupFile, size = size, sha256 = Convert.ToHexString(hash).ToLowerInvariant() }
             });
             using (ECDsa key = ECDsa.Create())
             {
