@@ -408,8 +408,9 @@ namespace LorbeMex
                     await System.Threading.Tasks.Task.Delay(250);
                 if (!openAfter)
                     foreach (var p in Setup.RunningLauncher(_target))
-                        try { p.Kill(); }
-                        catch (Exception ex) { Setup.Log("fechar launcher: " + ex.Message); }
+                        using (p)
+                            try { p.Kill(); }
+                            catch (Exception ex) { Setup.Log("fechar launcher: " + ex.Message); }
 
                 try { System.IO.File.Delete(file); } catch { }
                 foreach (var m in _phases) SetMark(m, 2);

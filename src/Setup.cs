@@ -258,9 +258,11 @@ namespace LorbeMex
         public static void Launch(string dir)
         {
             // A launcher already running from this install is not started a second time.
-            if (RunningLauncher(dir).Length > 0) return;
+            Process[] running = RunningLauncher(dir);
+            foreach (Process p in running) p.Dispose();
+            if (running.Length > 0) return;
             string exe = ExePath(dir);
-            Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.Combine(dir, "current") });
+            using (Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.Combine(dir, "current") })) { }
         }
     }
 }
