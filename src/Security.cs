@@ -95,7 +95,6 @@ namespace Lorvoro.Security
         // http: null cria um HttpClient próprio; manifest: null usa "release.json".
         public SignedReleaseClient(string baseUrl, string publicKeyPem, HttpClient http, string manifest)
         {
-            ValidateBaseUrl(baseUrl);
             _baseUrl = baseUrl.TrimEnd('/');
             _key = ECDsa.Create();
             _key.ImportFromPem(publicKeyPem);
