@@ -47,8 +47,7 @@ namespace LorbeMex
                 string b = Environment.GetEnvironmentVariable("LORVORO_UPDATE_URL");
                 // The trailing slash is dropped so later joins do not produce a double slash. A
                 // blank variable falls back to the default.
-                string trimmed = (string.IsNullOrWhiteSpace(b) ? DefaultBaseUrl : b.Trim()).TrimEnd('/');
-                return trimmed;
+                return (string.IsNullOrWhiteSpace(b) ? DefaultBaseUrl : b.Trim()).TrimEnd('/');
             }
         }
 
@@ -113,11 +112,11 @@ namespace LorbeMex
             {
                 // The trim lets a folder path with a trailing backslash compare the same as one
                 // without. An empty result means the folder is not defined on this system.
-                string base2 = Environment.GetFolderPath(sp).TrimEnd('\\');
-                if (base2.Length == 0) continue;
+                string sysDir = Environment.GetFolderPath(sp).TrimEnd('\\');
+                if (sysDir.Length == 0) continue;
                 // Appending a backslash keeps C:\Program Files from matching C:\Program Files
                 // (x86)\Foo by prefix alone. Equality covers the folder itself.
-                if (full.Equals(base2, StringComparison.OrdinalIgnoreCase) || full.StartsWith(base2 + @"\", StringComparison.OrdinalIgnoreCase))
+                if (full.Equals(sysDir, StringComparison.OrdinalIgnoreCase) || full.StartsWith(sysDir + @"\", StringComparison.OrdinalIgnoreCase))
                     return (PathLevel.Block, "Essa pasta precisa de administrador. Escolha uma pasta sua, como a sugerida.", freeText);
             }
             // Three characters or fewer, such as C:\, is a drive root.
@@ -150,7 +149,7 @@ namespace LorbeMex
             {
                 // DeleteOnClose removes the probe file as soon as the stream closes, so nothing is
                 // left behind.
-                using (FileStream fs = File.Create(Path.Combine(dir, ".lorvoro-" + Guid.NewGuid().ToString("N")), 1, FileOptions.DeleteOnClose)) { }
+                using (File.Create(Path.Combine(dir, ".lorvoro-" + Guid.NewGuid().ToString("N")), 1, FileOptions.DeleteOnClose)) { }
                 return true;
             }
             catch { return false; }
