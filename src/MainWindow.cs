@@ -46,7 +46,7 @@ namespace LorbeMex
         private bool _shown;
 
         /// <summary>
-        /// Never read in the code shown.
+        /// Not read anywhere.
         /// </summary>
         private const bool Preview = false;
         private string _installedDir;
@@ -364,7 +364,7 @@ namespace LorbeMex
             // A fresh GUID folder per attempt keeps retries from colliding with a file left by an
             // earlier run.
             string tempDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Lorvoro-Install-" + Guid.NewGuid().ToString("N"));
-            string file = System.IO.Path.Combine(tempDir, "LorvoroLauncher-win-Setup.exe");
+            string file = System.IO.Path.Combine(tempDir, Setup.SetupFile);
             // Read up front so the choice is fixed even if the checkbox changes while the install
             // runs.
             bool openAfter = OptOpen.IsChecked == true;
@@ -382,12 +382,12 @@ namespace LorbeMex
                 IProgress<(long Done, long Total)> progress = new Progress<(long Done, long Total)>(p =>
                     SetProgress(p.Done, p.Total, meter.Add(sw.Elapsed.TotalSeconds, p.Done)));
 
-                var setup = await Setup.DownloadSignedSetup(Setup.BaseUrl, file, (d, t) => progress.Report((d, t)), token);
+                var release = await Setup.DownloadSignedSetup(Setup.BaseUrl, file, (d, t) => progress.Report((d, t)), token);
                 SetPhase(1);
                 InstDetail.Text = "Isso leva alguns segundos.";
 
                 // The callback stores the setup process so Cancel can kill it while it runs.
-                int code = await Setup.RunSetup(file, _target, setup, p => _setupProc = p);
+                int code = await Setup.RunSetup(file, _target, release, p => _setupProc = p);
                 _setupProc = null;
                 Setup.Log($"setup saiu com {code}");
                 // After cancel, leave quietly; the window is already shutting down.
